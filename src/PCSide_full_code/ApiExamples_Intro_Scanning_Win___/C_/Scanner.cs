@@ -74,7 +74,7 @@ namespace ApiExamples.Scanner
 
                 string s = "BLE Advertisement Data";
 
-                File.WriteAllText(@"C:\Users\Sam Taylor\Documents\BLEData.txt", s);
+                File.WriteAllText(@"C:\Users\Sam Taylor\Documents\BLEData.txt", s + Environment.NewLine);
 
                 Console.WriteLine("Start scan ...");
                 scanner.SetupScanResultHandler();
