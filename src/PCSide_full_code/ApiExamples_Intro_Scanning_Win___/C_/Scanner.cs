@@ -170,10 +170,10 @@ namespace ApiExamples.Scanner
                             using (StreamWriter writer = new StreamWriter(@"C:\Users\Sam Taylor\Documents\BLEData.txt", true))
                             {
 
-                                writer.WriteLine("{0}, {1}", stopwatch.ElapsedMilliseconds, ((((double)raw_data[7]) * 256  + ((double)raw_data[8]))*2)/(2048));
+                                writer.WriteLine("{0}, {1}", stopwatch.ElapsedMilliseconds, ((double)raw_data[7] * 256 + raw_data[8]) * 2 / 2048);
 
 
-                                Console.WriteLine("{0}, {1}", stopwatch.ElapsedMilliseconds, ((((double)raw_data[7]) * 256 + ((double)raw_data[8])) * 2) / (2048));
+                                Console.WriteLine("{0}, {1}", stopwatch.ElapsedMilliseconds, ((double)raw_data[7] * 256 + raw_data[8]) * 2 / 2048);
                                 
 
                             }
