@@ -72,9 +72,7 @@ namespace ApiExamples.Scanner
                     return;
                 }
 
-                string s = "BLE Advertisement Data";
-
-                File.WriteAllText(@"C:\Users\Sam Taylor\Documents\BLEData.txt", s + Environment.NewLine);
+                File.WriteAllText(@"C:\Users\Sam Taylor\Documents\BLEData.txt", "BLE Advertisement Data" + Environment.NewLine);
 
                 Console.WriteLine("Start scan ...");
                 scanner.SetupScanResultHandler();
