@@ -252,7 +252,7 @@ namespace ApiExamples.Scanner
 
     /// <summary>
     /// This class simplifies handling the BLE manager events.
-    /// It makes the handling of the callbacks a bit more banal.
+    /// It makes the handling of the callbacks a bit more simple.
     /// </summary>
     internal class BleMgrCb : CyBleMgrCallback
     {
